@@ -281,4 +281,28 @@ namespace MelneTro
         public byte[] Daten;
         public double Breite, Hoehe;
     }
+
+    /// <summary>
+    /// Die COM-Schnittstelle IApplication der OneNote-Desktop-App, von Hand deklariert, weil die
+    /// Aufrufe oben ints übergeben, wo die veröffentlichte Interop-Assembly Enums hat. Die
+    /// Reihenfolge der Einträge ist die der Schnittstelle; was nicht gerufen wird, hält nur den Platz.
+    /// </summary>
+    [ComImport, Guid("452AC71A-B655-4967-A208-A4CC39DD7949"), InterfaceType(ComInterfaceType.InterfaceIsDual)]
+    public interface IOneNote
+    {
+        void GetHierarchy(string startNodeId, int scope, out string xml, int schema);
+        void UpdateHierarchy(string xml, int schema);
+        void OpenHierarchy();
+        void DeleteHierarchy();
+        void CreateNewPage(string sectionId, out string pageId, int newPageStyle);
+        void CloseNotebook();
+        void GetHierarchyParent();
+        void GetPageContent();
+        void UpdatePageContent(string pageXml, DateTime expectedLastModified, int schema,
+            [MarshalAs(UnmanagedType.VariantBool)] bool force);
+        void GetBinaryPageContent();
+        void DeletePageContent();
+        void NavigateTo(string hierarchyObjectId, string objectId,
+            [MarshalAs(UnmanagedType.VariantBool)] bool newWindow);
+    }
 }

@@ -1,4 +1,6 @@
 using System;
+using System.Runtime.InteropServices;
+using System.Text;
 
 namespace MelneTro
 {
@@ -50,5 +52,35 @@ namespace MelneTro
             link.SetIconLocation(exe, 0);
             ((System.Runtime.InteropServices.ComTypes.IPersistFile)link).Save(Pfad, true);
         }
+    }
+
+    /// <summary>Die Verknüpfung der Shell (ShellLink).</summary>
+    [ComImport, Guid("00021401-0000-0000-C000-000000000046")]
+    public class ShellLinkKlasse { }
+
+    /// <summary>
+    /// IShellLinkW in der Reihenfolge der Schnittstelle; was nicht gerufen wird, hält nur den Platz.
+    /// </summary>
+    [ComImport, Guid("000214F9-0000-0000-C000-000000000046"), InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
+    public interface IShellLinkW
+    {
+        void GetPath([MarshalAs(UnmanagedType.LPWStr)] StringBuilder pszFile, int cch, IntPtr pfd, int fFlags);
+        void GetIDList();
+        void SetIDList();
+        void GetDescription();
+        void SetDescription([MarshalAs(UnmanagedType.LPWStr)] string pszName);
+        void GetWorkingDirectory();
+        void SetWorkingDirectory([MarshalAs(UnmanagedType.LPWStr)] string pszDir);
+        void GetArguments();
+        void SetArguments();
+        void GetHotkey();
+        void SetHotkey();
+        void GetShowCmd();
+        void SetShowCmd();
+        void GetIconLocation();
+        void SetIconLocation([MarshalAs(UnmanagedType.LPWStr)] string pszIconPath, int iIcon);
+        void SetRelativePath();
+        void Resolve();
+        void SetPath([MarshalAs(UnmanagedType.LPWStr)] string pszFile);
     }
 }
