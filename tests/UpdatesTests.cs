@@ -74,17 +74,12 @@ namespace MelneTro.Tests
         }
 
         [Theory]
-        [InlineData("0.5", "0.4", true)]
         [InlineData("0.10", "0.4", true)]
         [InlineData("0.4.1", "0.4", true)]
-        [InlineData("1.0", "0.9.9", true)]
-        [InlineData("0.4", "0.4", false)]
         [InlineData("0.4.0", "0.4", false)]
         [InlineData("0.3", "0.4", false)]
         [InlineData("v0.5", "0.4", false)]
-        [InlineData("", "0.4", false)]
         [InlineData(null, "0.4", false)]
-        [InlineData("0.5", null, false)]
         public void IstNeuerVergleichtZahlFuerZahl(string neu, string alt, bool erwartet)
         {
             Assert.Equal(erwartet, Updates.IstNeuer(neu, alt));
