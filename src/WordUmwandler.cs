@@ -27,7 +27,12 @@ namespace MelneTro
 		public static bool Vorhanden
 		{
 			// Only checks that the Word.Application ProgID is registered; no Word is started.
-			get { return Type.GetTypeFromProgID("Word.Application") != null; }
+			get
+			{
+				// Without COM activation (Mono) the lookup throws instead of answering: no Word then.
+				try { return Type.GetTypeFromProgID("Word.Application") != null; }
+				catch (NotImplementedException) { return false; }
+			}
 		}
 
 		BlockingCollection<Auftrag> warteschlange;
