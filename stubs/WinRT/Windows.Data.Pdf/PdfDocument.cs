@@ -28,15 +28,10 @@ namespace Windows.Data.Pdf
             return new Vorgang<PdfDocument>(Task.Run(() =>
             {
                 var dok = new PdfDocument { datei = file.Path };
-                // A last page beyond the end makes pdfinfo list the size and rotation of every page.
+                // A last page beyond the end makes pdfinfo list the size of every page.
                 var info = Encoding.UTF8.GetString(Poppler.Ausfuehren("pdfinfo", "-f 1 -l " + int.MaxValue + " " + Poppler.Pfad(file.Path)));
-                foreach (Match m in Regex.Matches(info, @"^Page +\d+ size: +([\d.]+) x ([\d.]+) pts.*\n^Page +\d+ rot: +(\d+)", RegexOptions.Multiline))
-                {
-                    double b = InZoll96(m.Groups[1]), h = InZoll96(m.Groups[2]);
-                    // A page turned by 90 or 270 degrees is shown, and rendered, on its side.
-                    bool gedreht = int.Parse(m.Groups[3].Value) % 180 != 0;
-                    dok.groessen.Add(new Size { Width = gedreht ? h : b, Height = gedreht ? b : h });
-                }
+                foreach (Match m in Regex.Matches(info, @"^Page +\d+ size: +([\d.]+) x ([\d.]+)", RegexOptions.Multiline))
+                    dok.groessen.Add(new Size { Width = InZoll96(m.Groups[1]), Height = InZoll96(m.Groups[2]) });
                 return dok;
             }));
         }
