@@ -252,11 +252,12 @@ namespace MelneTro
                 while (ende < alle.Count && Zahl(alle[ende].GetAttribute("pageLevel"), 1) > 1) ende++;
 
                 int ziel = ende;
-                // The page goes before the first existing subpage whose name is greater. Since the
-                // new pages arrive in ascending order, equal names stay in arrival order behind
-                // the older ones.
+                // The page goes before the first existing level-2 subpage whose name is greater,
+                // so deeper pages stay under their own parent. Since the new pages arrive in
+                // ascending order, equal names stay in arrival order behind the older ones.
                 for (int i = o + 1; i < ende; i++)
-                    if (Vergleich.Compare(alle[i].GetAttribute("name"), neu.GetAttribute("name")) > 0)
+                    if (Zahl(alle[i].GetAttribute("pageLevel"), 1) == 2 &&
+                        Vergleich.Compare(alle[i].GetAttribute("name"), neu.GetAttribute("name")) > 0)
                     { ziel = i; break; }
 
                 alle.Insert(ziel, neu);

@@ -79,19 +79,20 @@ namespace MelneTro.Tests
         {
             var on = Verbinden(
                 "<one:Page ID='o' name='Oben' pageLevel='1'/><one:Page ID='b' name='B' pageLevel='2'/>" +
-                "<one:Page ID='d' name='D' pageLevel='2'/><one:Page ID='w' name='Weiter' pageLevel='1'/>" +
+                "<one:Page ID='z' name='Z' pageLevel='3'/><one:Page ID='d' name='D' pageLevel='2'/><one:Page ID='w' name='Weiter' pageLevel='1'/>" +
                 "<one:Page ID='n1' name='c' pageLevel='1'/><one:Page ID='n2' name='a' pageLevel='1'/><one:Page ID='n3' name='B' pageLevel='1'/>");
             var neu = new List<string> { "n1", "n2", "n3" };
 
             // Ohne die Oberseite bleibt alles, wie es ist.
             on.Einordnen("s1", "fehlt", neu);
-            Assert.Equal(new[] { "o", "b", "d", "w", "n1", "n2", "n3" }, on.SeitenVon("s1").Select(s => s.Id));
+            Assert.Equal(new[] { "o", "b", "z", "d", "w", "n1", "n2", "n3" }, on.SeitenVon("s1").Select(s => s.Id));
 
-            // Ein gleicher Name kommt hinter die ältere Seite.
+            // Ein gleicher Name kommt hinter die ältere Seite, und die Unterseiten einer Seite der
+            // Gruppe bleiben bei ihr.
             on.Einordnen("s1", "o", neu);
             var seiten = on.SeitenVon("s1");
-            Assert.Equal(new[] { "o", "n2", "b", "n3", "n1", "d", "w" }, seiten.Select(s => s.Id));
-            Assert.Equal(new[] { 1, 2, 2, 2, 2, 2, 1 }, seiten.Select(s => s.Ebene));
+            Assert.Equal(new[] { "o", "n2", "b", "z", "n3", "n1", "d", "w" }, seiten.Select(s => s.Id));
+            Assert.Equal(new[] { 1, 2, 2, 3, 2, 2, 2, 1 }, seiten.Select(s => s.Ebene));
         }
     }
 }
