@@ -69,8 +69,10 @@ namespace MelneTro
                 if (Directory.Exists(pfad))
                 {
                     // The full path without a trailing backslash is the topic key, so the same
-                    // folder given twice merges into one topic.
-                    Ordner(Path.GetFullPath(pfad).TrimEnd('\\'), themen, 0);
+                    // folder given twice merges into one topic. A drive root keeps its backslash,
+                    // since "D:" alone means the current folder on D.
+                    var voll = Path.GetFullPath(pfad);
+                    Ordner(voll == Path.GetPathRoot(voll) ? voll : voll.TrimEnd('\\'), themen, 0);
                 }
                 else if (File.Exists(pfad) && Passt(pfad))
                 {
