@@ -28,6 +28,9 @@ namespace MelneTro
 
         private readonly Dictionary<string, string> eintraege = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
 
+        // Set when a file exists but could not be read, so Merken does not overwrite it.
+        private bool unlesbar;
+
         public static Ziele Laden()
         {
             var ziele = new Ziele();
@@ -48,7 +51,7 @@ namespace MelneTro
                         if (kv.Value != null) ziele.eintraege[kv.Key] = kv.Value.ToString();
                 }
             }
-            catch { }
+            catch { ziele.unlesbar = true; }
             return ziele;
         }
 
@@ -81,6 +84,8 @@ namespace MelneTro
         public void Merken(string ordner, string ziel)
         {
             eintraege[ordner] = ziel;
+            // The entry is kept for this run only, so the earlier ones in the file are not lost.
+            if (unlesbar) return;
             Directory.CreateDirectory(Ordner);
             var ser = new JavaScriptSerializer();
             // Keys are sorted so that the file's content is stable from one save to the next.
