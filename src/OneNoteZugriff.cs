@@ -237,13 +237,13 @@ namespace MelneTro
             // stay where OneNote put them.
             if (!alle.Any(p => p.GetAttribute("ID") == oberId)) return;
 
-            List<XmlElement> mit = alle.Where(p => neueIds.Contains(p.GetAttribute("ID"))).ToList();
+            List<XmlElement> neue = alle.Where(p => neueIds.Contains(p.GetAttribute("ID"))).ToList();
             // The new pages are taken out first so the group scan does not find them in their old
             // place. They are then forced to level 2.
-            foreach (XmlElement p in mit) { alle.Remove(p); p.SetAttribute("pageLevel", "2"); }
+            foreach (XmlElement p in neue) { alle.Remove(p); p.SetAttribute("pageLevel", "2"); }
 
             // In die Gruppe – alphabetisch.
-            foreach (XmlElement neu in mit.OrderBy(p => p.GetAttribute("name"), Vergleich))
+            foreach (XmlElement neu in neue.OrderBy(p => p.GetAttribute("name"), Vergleich))
             {
                 // The top page's index and the end of its group are looked up again on every pass,
                 // because each insert shifts the positions after it.
@@ -271,7 +271,7 @@ namespace MelneTro
 
             // OneNote takes the page order from the order of the Page elements, so the whole
             // rebuilt section goes back in one call.
-            On.UpdateHierarchy(d.OuterXml, 2);
+            On.UpdateHierarchy(d.OuterXml, Schema2013);
         }
 
         public void Zeigen(string id) { On.NavigateTo(id, "", false); }
