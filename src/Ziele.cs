@@ -58,13 +58,13 @@ namespace MelneTro
         /// <summary>Zu einem Ordner: wohin er beim letzten Mal gekommen ist – sonst ein Abschnitt gleichen Namens, der noch existiert.</summary>
         public string Vorschlag(string ordner, Dictionary<string, string> abschnitte)
         {
-            var trenner = new[] { " › " };
+            var trenner = new[] { OneNoteZugriff.Trenner };
             // Walks from the folder up to the root, and the nearest entry wins. For example,
             // C:\A\B checks C:\A\B, then C:\A, then C:\.
-            for (var ich = ordner; !string.IsNullOrEmpty(ich); ich = Path.GetDirectoryName(ich))
+            for (var pfad = ordner; !string.IsNullOrEmpty(pfad); pfad = Path.GetDirectoryName(pfad))
             {
                 string alt;
-                if (!eintraege.TryGetValue(ich, out alt)) continue;
+                if (!eintraege.TryGetValue(pfad, out alt)) continue;
                 if (abschnitte.ContainsKey(alt)) return alt;
 
                 // If the saved section no longer exists, any section whose last " › " segment is
@@ -72,7 +72,7 @@ namespace MelneTro
                 var gruppen = alt.Split(trenner, StringSplitOptions.None);
                 var name = gruppen[gruppen.Length - 1];
                 var treffer = abschnitte.Keys
-                    .Where(k => k.Split(trenner, StringSplitOptions.None)[k.Split(trenner, StringSplitOptions.None).Length - 1] == name)
+                    .Where(k => k.Split(trenner, StringSplitOptions.None).Last() == name)
                     .OrderByDescending(k => k, StringComparer.Ordinal)
                     .FirstOrDefault();
                 if (treffer != null) return treffer;
