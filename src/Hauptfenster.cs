@@ -137,9 +137,9 @@ namespace MelneTro
             PreviewDrop += (s, e) =>
             {
                 ablageRand.Stroke = Oberflaeche.Pinsel("#A9CFD7");
-                var liste2 = e.Data.GetData(DataFormats.FileDrop) as string[];
-                if (liste2 != null && !laeuft && on != null)
-                    Sicher(() => PfadeHinzufuegen(liste2));
+                var dateien = e.Data.GetData(DataFormats.FileDrop) as string[];
+                if (dateien != null && !laeuft && on != null)
+                    Sicher(() => PfadeHinzufuegen(dateien));
                 e.Handled = true;
             };
 
@@ -470,8 +470,7 @@ namespace MelneTro
             bool daEtwas = zeilen.Any(z => z.Aktiv && !string.IsNullOrWhiteSpace(z.Name));
             // Insert needs all three: no import running with a connection, a chosen section, and
             // at least one active row with a non-blank name.
-            einfuegen.IsEnabled = !frei || gewaehlt == null || !daEtwas
-                ? false : true;
+            einfuegen.IsEnabled = frei && gewaehlt != null && daEtwas;
             inhalt.IsEnabled = frei;
             schliessen.IsEnabled = !laeuft;
             sendenAn.IsEnabled = !laeuft;
@@ -495,7 +494,7 @@ namespace MelneTro
             // Then nothing happens.
             if (gewaehlt == null || !on.Abschnitte.ContainsKey(gewaehlt.Pfad)) return;
 
-            System.Windows.Input.Keyboard.ClearFocus();
+            Keyboard.ClearFocus();
             // If remembering the target fails, the import still goes ahead.
             try { if (ausgang != "") ziele.Merken(ausgang, gewaehlt.Pfad); } catch { }
 

@@ -34,7 +34,7 @@ namespace MelneTro
             var gesamt = aktive.Sum(t => t.Dateien.Count);
             int gezaehlt = 0;
             // Checked once per run rather than per file.
-            var word_da = WordUmwandler.Vorhanden;
+            var wordDa = WordUmwandler.Vorhanden;
 
             foreach (var thema in aktive)
             {
@@ -103,7 +103,7 @@ namespace MelneTro
                     var nebendran = "";
                     if (ThemenSammler.IstWord(datei))
                     {
-                        if (!word_da)
+                        if (!wordDa)
                         {
                             e.Fehler++;
                             e.Protokoll.Add("   ! " + titel + " – übersprungen: Word ist auf diesem Rechner nicht installiert");
