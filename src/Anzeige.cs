@@ -46,14 +46,14 @@ namespace MelneTro
         /// <summary>
         /// The left indent is 4 plus 18 per level; for example, level 2 gives 40.
         /// </summary>
-        public System.Windows.Thickness Einzug { get { return new System.Windows.Thickness(4 + Ebene * 18, 0, 8, 0); } }
+        public Thickness Einzug { get { return new Thickness(4 + Ebene * 18, 0, 8, 0); } }
         public double BalkenBreite { get { return Art == "notizbuch" ? 14 : 4; } }
         public CornerRadius BalkenRundung { get { return new CornerRadius(Art == "notizbuch" ? 3 : 2); } }
         public Visibility BalkenSichtbar { get { return Art == "gruppe" ? Visibility.Collapsed : Visibility.Visible; } }
         public Visibility SymbolSichtbar { get { return Art == "gruppe" ? Visibility.Visible : Visibility.Collapsed; } }
         public Visibility GemerktSichtbar { get { return gemerkt ? Visibility.Visible : Visibility.Collapsed; } }
         public FontWeight Gewicht { get { return Art == "notizbuch" ? FontWeights.SemiBold : FontWeights.Normal; } }
-        public System.Windows.Media.Brush Schrift { get { return Oberflaeche.Pinsel(Art == "gruppe" ? "#64748B" : "#1E293B"); } }
+        public Brush Schrift { get { return Oberflaeche.Pinsel(Art == "gruppe" ? "#64748B" : "#1E293B"); } }
         public Brush Farbe { get; set; }
 
         private bool offen;
@@ -104,7 +104,7 @@ namespace MelneTro
         /// Art 1 gives the highlighted chip. Art 2 and any other value share the grey surface and
         /// differ only in text colour.
         /// </summary>
-        public Brush ChipFlaeche { get { return Oberflaeche.Pinsel(art == 1 ? "#E6F2F4" : art == 2 ? "#F1F5F9" : "#F1F5F9"); } }
+        public Brush ChipFlaeche { get { return Oberflaeche.Pinsel(art == 1 ? "#E6F2F4" : "#F1F5F9"); } }
         public Brush ChipSchrift { get { return Oberflaeche.Pinsel(art == 1 ? "#004E60" : art == 2 ? "#334155" : "#94A3B8"); } }
 
         public void StandSetzen(string text, int a) { stand = text; art = a; Melde("Stand", "ChipSichtbar", "ChipFlaeche", "ChipSchrift"); }
@@ -144,7 +144,7 @@ namespace MelneTro
         }
 
         /// <summary>Die Stile der Oberfläche stehen in Stile.xaml, statt jedem Element seine Farbe einzeln mitzugeben.</summary>
-        public static void StileLaden(System.Windows.Application app)
+        public static void StileLaden(Application app)
         {
             // Stile.xaml is merged into the application resources, so its styles apply throughout
             // the program.
@@ -167,7 +167,7 @@ namespace MelneTro
             return p;
         }
 
-        private static readonly System.Collections.Generic.Dictionary<string, SolidColorBrush> pinsel = new System.Collections.Generic.Dictionary<string, SolidColorBrush>();
+        private static readonly Dictionary<string, SolidColorBrush> pinsel = new Dictionary<string, SolidColorBrush>();
 
         /// <summary>
         /// Die Oberfläche <b>jetzt</b> zeichnen lassen: wartet, bis der Dispatcher alles

@@ -32,7 +32,7 @@ namespace MelneTro
                 var link = (IShellLinkW)new ShellLinkKlasse();
                 ((System.Runtime.InteropServices.ComTypes.IPersistFile)link).Load(Pfad, 0);
                 // The target path is read into a buffer of 1024 characters.
-                var sb = new System.Text.StringBuilder(1024);
+                var sb = new StringBuilder(1024);
                 link.GetPath(sb, sb.Capacity, IntPtr.Zero, 0);
                 return sb.ToString();
             }
