@@ -76,11 +76,11 @@ namespace MelneTro
                 dynamic seite = dok.GetPage(i);
                 try
                 {
-                    double bMin = seite.Size.Width, hMin = seite.Size.Height;
+                    double breite = seite.Size.Width, hoehe = seite.Size.Height;
                     dynamic opt = Activator.CreateInstance(tOptionen);
                     // Scales the width so a page 793.7 wide renders at 1240 px; a page 612 wide
                     // gives round(612 * 1240 / 793.7) = 956 px.
-                    opt.DestinationWidth = (uint)Math.Round(bMin * BreitePx / 793.7);
+                    opt.DestinationWidth = (uint)Math.Round(breite * BreitePx / 793.7);
                     dynamic strom = Activator.CreateInstance(tSpeicher);
                     WarteAktion(seite.RenderToStreamAsync(strom, opt));
                     var ms = new MemoryStream();
@@ -92,7 +92,7 @@ namespace MelneTro
                     strom.Dispose();
                     // 0.75 turns the page size from 96-per-inch units into 72-per-inch points,
                     // e.g. 816 becomes 612.
-                    res.Add(new PdfBild { Daten = ms.ToArray(), Breite = Math.Round(bMin * 0.75, 2), Hoehe = Math.Round(hMin * 0.75, 2) });
+                    res.Add(new PdfBild { Daten = ms.ToArray(), Breite = Math.Round(breite * 0.75, 2), Hoehe = Math.Round(hoehe * 0.75, 2) });
                 }
                 finally { seite.Dispose(); }
             }
