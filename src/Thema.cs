@@ -1,10 +1,6 @@
 using System;
 using System.Collections.Generic;
-using System.IO.Compression;
 using System.Linq;
-using System.Windows;
-using System.Windows.Controls;
-using System.Xml.Serialization;
 
 namespace MelneTro
 {
